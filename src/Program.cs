@@ -22,6 +22,9 @@ builder.Services.Configure<EyeOnWaterOptions>(builder.Configuration.GetSection(E
 builder.Services.Configure<My360Options>(builder.Configuration.GetSection(My360Options.Section));
 builder.Services.Configure<WaterIngestionOptions>(builder.Configuration.GetSection(WaterIngestionOptions.Section));
 builder.Services.Configure<CsvColumnOptions>(builder.Configuration.GetSection(CsvColumnOptions.Section));
+// On the servers the portal passwords come from these variables; an unset one keeps the configured value.
+builder.Services.PostConfigure<EyeOnWaterOptions>(o => o.Password = Environment.GetEnvironmentVariable("EYEONWATER_PASSWORD") ?? o.Password);
+builder.Services.PostConfigure<My360Options>(o => o.Password = Environment.GetEnvironmentVariable("MY360_PASSWORD") ?? o.Password);
 
 builder.Services.AddSingleton<WaterReadingCsvParser>();
 builder.Services.AddSingleton<My360UsageParser>();
