@@ -10,7 +10,7 @@ public class WaterReadingRepositoryTests
     [Fact]
     public async Task Repository_ReadsTheWindowAndUpsertsReadings_AgainstTheDatabaseStandIn()
     {
-        var (db, port) = await StandInProcess.StartListeningAsync("MesDatabase", "--port", "0", "--start-date", "2026-11-01");
+        var (db, port) = await StandInProcess.StartListeningAsync("stubs/MesDatabase/MesDatabase", "--port", "0", "--start-date", "2026-11-01");
         using var _ = db;
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
