@@ -3,7 +3,7 @@
 // authorization-code flow and PKCE, the accounts API and the consumption API). Every answer is
 // computed from the data file it is started with and from the request.
 //
-//   dotnet run --project stubs/WaterPortals -- --urls http://127.0.0.1:5080 --data stubs/WaterPortals/sample-data.json
+//   dotnet run --project stubs/WaterPortals -- --urls http://127.0.0.1:5080 --data "$PWD/stubs/WaterPortals/sample-data.json"
 using WaterPortals;
 
 var builder = WebApplication.CreateBuilder(args);
