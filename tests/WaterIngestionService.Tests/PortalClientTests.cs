@@ -12,13 +12,13 @@ namespace WaterIngestionService.Tests;
 /// <summary>The portal stand-in, started once for the portal client tests with data the test writes.</summary>
 public sealed class PortalStandIn : IAsyncLifetime
 {
-    // Sessions and access tokens live two seconds, so a test can outlast one.
+    // Sessions and access tokens live three seconds, so a test can outlast one.
     private const string Data = """
         {
-          "eyeOnWater": { "username": "eow-user", "password": "eow-pass", "sessionSeconds": 2,
+          "eyeOnWater": { "username": "eow-user", "password": "eow-pass", "sessionSeconds": 3,
             "meters": [ { "uuid": "u-1", "meterId": "E1" }, { "uuid": "u-2", "meterId": "E2" } ] },
           "my360": { "username": "m-user", "password": "m-pass", "clientId": "my360-app", "userId": "user-1", "siteId": "S1",
-            "tokenSeconds": 2, "accounts": [ { "accountNumber": "A1", "meters": [ { "meterNumber": "W1", "miuId": "9001" } ] } ] },
+            "tokenSeconds": 3, "accounts": [ { "accountNumber": "A1", "meters": [ { "meterNumber": "W1", "miuId": "9001" } ] } ] },
           "readings": [
             { "meter": "E1", "start": "2026-12-01T22:00:00", "register": 100, "gallons": [1, 2, 3, 4] },
             { "meter": "E2", "start": "2026-12-02T05:00:00", "register": 0, "gallons": [0.5] },
@@ -90,7 +90,7 @@ public class PortalClientTests(PortalStandIn portal) : IClassFixture<PortalStand
     {
         using var client = EyeOnWater();
         await client.FetchAsync(Window, default);
-        await Task.Delay(TimeSpan.FromSeconds(2.5));
+        await Task.Delay(TimeSpan.FromSeconds(3.5));
 
         Assert.Equal(3, (await client.FetchAsync(Window, default)).Count);
     }
@@ -122,7 +122,7 @@ public class PortalClientTests(PortalStandIn portal) : IClassFixture<PortalStand
     {
         using var client = My360();
         await client.FetchAsync(Window, default);
-        await Task.Delay(TimeSpan.FromSeconds(2.5));
+        await Task.Delay(TimeSpan.FromSeconds(3.5));
 
         Assert.Equal(2, (await client.FetchAsync(Window, default)).Count);
         Assert.Contains(portal.Process.Lines, l => l.Contains("(refresh_token grant)"));
