@@ -1,7 +1,6 @@
 // Part of the water-portals stand-in: Eye On Water's sign-in, range export and download.
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -33,7 +32,7 @@ public static class EyeOnWaterRoutes
             if (form["username"] != account.Username || form["password"] != account.Password)
                 return Results.BadRequest("Invalid username or password.");
 
-            var id = NewId();
+            var id = PortalData.NewId();
             sessions[id] = DateTime.UtcNow.AddSeconds(account.SessionSeconds);
             http.Response.Cookies.Append(SessionCookie, id);
             Console.WriteLine($"Eye On Water: {account.Username} signed in");
@@ -54,7 +53,7 @@ public static class EyeOnWaterRoutes
             foreach (var hour in data.Hours(meter.MeterId, from, to))
                 csv.Append(CultureInfo.InvariantCulture, $"{meter.MeterId},{hour.Start:yyyy-MM-dd HH:mm:ss},{hour.Register},{hour.Gallons}\n");
 
-            var taskId = NewId();
+            var taskId = PortalData.NewId();
             exports[taskId] = new Export(csv.ToString());
             return Results.Json(new { task_id = taskId });
         });
@@ -80,6 +79,4 @@ public static class EyeOnWaterRoutes
 
     private static bool TryDate(string? value, out DateTime date) =>
         DateTime.TryParseExact(value, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
-
-    internal static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 }

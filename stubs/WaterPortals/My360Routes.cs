@@ -38,7 +38,7 @@ public static class My360Routes
                 || string.IsNullOrEmpty(q["code_challenge"]) || string.IsNullOrEmpty(q["redirect_uri"]))
                 return Results.BadRequest("invalid_request");
 
-            var id = EyeOnWaterRoutes.NewId();
+            var id = PortalData.NewId();
             pending[id] = new AuthorizeRequest(q["redirect_uri"]!, q["state"].ToString(), q["code_challenge"]!);
             var returnUrl = "/identity/connect/authorize/callback?request=" + id;
             return Results.Redirect("/identity/Account/Login?ReturnUrl=" + Uri.EscapeDataString(returnUrl));
@@ -57,7 +57,7 @@ public static class My360Routes
                 return LoginForm(http, returnUrl);
             if (!returnUrl.StartsWith('/')) return Results.BadRequest("ReturnUrl must be local.");
 
-            var login = EyeOnWaterRoutes.NewId();
+            var login = PortalData.NewId();
             logins[login] = true;
             http.Response.Cookies.Append(LoginCookie, login);
             return Results.Redirect(returnUrl);
@@ -70,7 +70,7 @@ public static class My360Routes
             if (!pending.TryRemove(http.Request.Query["request"].ToString(), out var request))
                 return Results.BadRequest("Unknown authorization request.");
 
-            var code = EyeOnWaterRoutes.NewId();
+            var code = PortalData.NewId();
             codes[code] = request;
             return Results.Redirect($"{request.RedirectUri}?code={code}&state={Uri.EscapeDataString(request.State)}");
         });
@@ -89,8 +89,8 @@ public static class My360Routes
             };
             if (!granted) return Results.BadRequest(new { error = "invalid_grant" });
 
-            var access = EyeOnWaterRoutes.NewId();
-            var refresh = EyeOnWaterRoutes.NewId();
+            var access = PortalData.NewId();
+            var refresh = PortalData.NewId();
             accessTokens[access] = DateTime.UtcNow.AddSeconds(account.TokenSeconds);
             refreshTokens[refresh] = true;
             Console.WriteLine($"My 360: tokens issued for {account.UserId} ({grant} grant)");
@@ -149,7 +149,7 @@ public static class My360Routes
     /// <summary>The login page: a form carrying the return URL and a fresh anti-forgery token, also set as a cookie.</summary>
     private static IResult LoginForm(HttpContext http, string returnUrl)
     {
-        var token = EyeOnWaterRoutes.NewId();
+        var token = PortalData.NewId();
         http.Response.Cookies.Append(AntiforgeryCookie, token);
         return Results.Content($"""
             <html><body><form method="post" action="/identity/Account/Login">

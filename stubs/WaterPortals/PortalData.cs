@@ -1,4 +1,5 @@
 // Part of the water-portals stand-in: the data file it is started with, and the hourly readings in it.
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace WaterPortals;
@@ -12,6 +13,9 @@ public sealed record PortalData(EyeOnWaterAccount EyeOnWater, My360Account My360
     /// <summary>A meter's hours whose start falls on a date from <paramref name="from"/> to <paramref name="to"/>, both included.</summary>
     public IEnumerable<HourlyReading> Hours(string meter, DateTime from, DateTime to) =>
         Readings.Where(s => s.Meter == meter).SelectMany(s => s.Hours()).Where(h => h.Start.Date >= from.Date && h.Start.Date <= to.Date);
+
+    /// <summary>A random id for the sessions, tasks, codes and tokens that both portals hand out.</summary>
+    public static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 }
 
 public sealed record EyeOnWaterAccount(string Username, string Password, int SessionSeconds, List<EyeOnWaterMeter> Meters);
