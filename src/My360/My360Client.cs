@@ -98,10 +98,14 @@ namespace WaterIngestionService.My360
             // With a skew of 60, a token expiring at 12:00:00 is replaced from 11:59:00.
             var skew = TimeSpan.FromSeconds(Math.Max(0, _opt.TokenRefreshSkewSeconds));
 
+            // The shared field is read once into a local, because a refused call on another thread
+            // can set it to null at any moment.
+            var held = _session;
+
             // 1. The token we already hold is still comfortably valid: keep it.
-            if (_session is not null && DateTime.UtcNow < _session.ExpiresUtc - skew)
+            if (held is not null && DateTime.UtcNow < held.ExpiresUtc - skew)
             {
-                return _session;
+                return held;
             }
 
             // The gate is taken only when the held token is not fresh. The same check is repeated
@@ -110,27 +114,29 @@ namespace WaterIngestionService.My360
             try
             {
                 // 2. Another request refreshed while we were queued on the gate.
-                if (_session is not null && DateTime.UtcNow < _session.ExpiresUtc - skew)
+                held = _session;
+                if (held is not null && DateTime.UtcNow < held.ExpiresUtc - skew)
                 {
-                    return _session;
+                    return held;
                 }
 
                 // 3. Refresh with the standard refresh_token grant. If the server chose not
                 //    to issue one, this simply falls through to a real sign-in.
-                var rt = _session?.RefreshToken;
+                var rt = held?.RefreshToken;
                 if (!string.IsNullOrEmpty(rt))
                 {
                     try
                     {
                         // The refresh request sends no scope.
-                        _session = await ExchangeAsync(new Dictionary<string, string>
+                        held = await ExchangeAsync(new Dictionary<string, string>
                         {
                             ["grant_type"] = "refresh_token",
                             ["client_id"] = _opt.ClientId,
                             ["refresh_token"] = rt!
                         }, ct);
+                        _session = held;
                         _logger.LogDebug("my360 session renewed with the refresh token.");
-                        return _session;
+                        return held;
                     }
                     catch (Exception ex)
                     {
@@ -142,8 +148,7 @@ namespace WaterIngestionService.My360
 
                 // The session is assigned only when sign-in succeeds. If it throws, the previous
                 // value stays in place.
-                _session = await SignInAsync(ct);
-                return _session;
+                return _session = await SignInAsync(ct);
             }
             finally
             {
@@ -182,6 +187,9 @@ namespace WaterIngestionService.My360
                     ["nonce"] = Base64Url(RandomNumberGenerator.GetBytes(8)),
                     ["code_challenge"] = challenge,
                     ["code_challenge_method"] = "S256",
+                    // The shared cookie container still holds the provider's sign-in cookie from the
+                    // last sign-in; without this the provider skips the login form this client posts.
+                    ["prompt"] = "login",
                     ["dns"] = _opt.Dns
                 });
 

@@ -41,16 +41,15 @@ public sealed class My360UsageParser
         int notReported = 0, malformed = 0;
         foreach (var meter in doc.RootElement.EnumerateArray())
         {
-            // The meter number is read from the meter object, not from the hourly nodes, so every
-            // row of a meter shares it.
-            var meternumber = Str(meter, "meternumber");
-            if (string.IsNullOrWhiteSpace(meternumber))
-            {
-                _logger.LogWarning("my360 usage entry without a meternumber; skipped.");
-                continue;
-            }
             foreach (var node in HourlyNodes(meter))
             {
+                // The meter number is read from each hourly node, where the payload carries it.
+                var meternumber = Str(node, "meternumber");
+                if (string.IsNullOrWhiteSpace(meternumber))
+                {
+                    _logger.LogWarning("my360 usage entry without a meternumber; skipped.");
+                    continue;
+                }
                 var datetime = Str(node, "datetime");
                 var consumption = Str(node, "consumption");
                 var reading = Str(node, "reading");

@@ -14,7 +14,7 @@ public static class My360Routes
     private const string AntiforgeryCookie = "my360_antiforgery", LoginCookie = "my360_login";
     private static readonly byte[] SigningKey = RandomNumberGenerator.GetBytes(32);
 
-    private sealed record AuthorizeRequest(string RedirectUri, string State, string CodeChallenge);
+    private sealed record AuthorizeRequest(string RedirectUri, string State, string CodeChallenge, string Scope);
 
     public static void Map(WebApplication app, PortalData data)
     {
@@ -39,8 +39,11 @@ public static class My360Routes
                 return Results.BadRequest("invalid_request");
 
             var id = PortalData.NewId();
-            pending[id] = new AuthorizeRequest(q["redirect_uri"]!, q["state"].ToString(), q["code_challenge"]!);
+            pending[id] = new AuthorizeRequest(q["redirect_uri"]!, q["state"].ToString(), q["code_challenge"]!, q["scope"].ToString());
             var returnUrl = "/identity/connect/authorize/callback?request=" + id;
+            // As at an identity server, a live sign-in cookie skips the form unless the client asks to sign in again.
+            if (q["prompt"] != "login" && http.Request.Cookies.TryGetValue(LoginCookie, out var login) && logins.ContainsKey(login))
+                return Results.Redirect(returnUrl);
             return Results.Redirect("/identity/Account/Login?ReturnUrl=" + Uri.EscapeDataString(returnUrl));
         });
 
@@ -79,9 +82,10 @@ public static class My360Routes
         {
             var form = await http.Request.ReadFormAsync();
             var grant = form["grant_type"].ToString();
+            AuthorizeRequest? request = null;
             var granted = form["client_id"] == account.ClientId && grant switch
             {
-                "authorization_code" => codes.TryRemove(form["code"].ToString(), out var request)
+                "authorization_code" => codes.TryRemove(form["code"].ToString(), out request)
                     && request.RedirectUri == form["redirect_uri"]
                     && Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString()))) == request.CodeChallenge,
                 "refresh_token" => refreshTokens.TryRemove(form["refresh_token"].ToString(), out _),
@@ -90,9 +94,10 @@ public static class My360Routes
             if (!granted) return Results.BadRequest(new { error = "invalid_grant" });
 
             var access = PortalData.NewId();
-            var refresh = PortalData.NewId();
+            // A refresh token only for the offline_access scope; a renewed one keeps it.
+            var refresh = request is null || request.Scope.Split(' ').Contains("offline_access") ? PortalData.NewId() : null;
             accessTokens[access] = DateTime.UtcNow.AddSeconds(account.TokenSeconds);
-            refreshTokens[refresh] = true;
+            if (refresh is not null) refreshTokens[refresh] = true;
             Console.WriteLine($"My 360: tokens issued for {account.UserId} ({grant} grant)");
             return Results.Json(new
             {
@@ -123,10 +128,9 @@ public static class My360Routes
             var meters = root.GetProperty("endpoints").EnumerateArray()
                 .Select(e => e.GetProperty("meterNumber").GetString()!).Where(loginMeters.Contains).Distinct().ToList();
 
-            // Each hourly node's datetime is the end of its hour.
+            // Only the hourly nodes carry the meter number; each one's datetime is the end of its hour.
             return Results.Json(meters.Select(meter => new
             {
-                meternumber = meter,
                 monthlyconsumption = data.Hours(meter, from, to).GroupBy(h => h.Start.ToString("yyyy-MM")).Select(month => new
                 {
                     month = month.Key,

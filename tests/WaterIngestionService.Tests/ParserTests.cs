@@ -48,7 +48,7 @@ public class My360UsageParserTests
     public void Parse_FlattensNestedHours_OneMinuteBeforeHourEnd_SkippingUnreportedHours()
     {
         var json = """
-            [{ "meternumber": "W-7", "monthlyconsumption": [{ "dailyconsumption": [
+            [{ "monthlyconsumption": [{ "dailyconsumption": [
                 { "hourlyconsumption": [
                     { "meternumber": "W-7", "consumption": "3.5", "reading": 101.5, "datetime": "2026-12-01T01:00:00" },
                     { "meternumber": "W-7", "consumption": "", "reading": "", "datetime": "2026-12-01T02:00:00" } ] },

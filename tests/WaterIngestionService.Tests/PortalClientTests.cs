@@ -59,7 +59,7 @@ public class PortalClientTests(PortalStandIn portal) : IClassFixture<PortalStand
             NullLogger<EyeOnWaterClient>.Instance);
     }
 
-    private My360Client My360(string password = "m-pass") => new(
+    private My360Client My360(string password = "m-pass", string scope = "openid profile offline_access") => new(
         Create(new My360Options
         {
             Username = "m-user",
@@ -69,6 +69,7 @@ public class PortalClientTests(PortalStandIn portal) : IClassFixture<PortalStand
             AccountsApiBaseUrl = portal.BaseUrl + "/accounts",
             ConsumptionApiBaseUrl = portal.BaseUrl + "/consumptionservice",
             TokenRefreshSkewSeconds = 0,
+            Scope = scope,
         }),
         new My360UsageParser(NullLogger<My360UsageParser>.Instance),
         NullLogger<My360Client>.Instance);
@@ -118,14 +119,19 @@ public class PortalClientTests(PortalStandIn portal) : IClassFixture<PortalStand
     }
 
     [Fact]
-    public async Task My360_RenewsAnExpiredAccessToken_WithTheRefreshToken()
+    public async Task My360_AfterTheAccessTokenExpires_RenewsWithTheRefreshToken_OrSignsInAgainWithoutOne()
     {
         using var client = My360();
+        // Without offline_access no refresh token is issued, so the next fetch signs in again
+        // while the identity server's sign-in cookie still lives.
+        using var noRefresh = My360(scope: "openid profile");
         await client.FetchAsync(Window, default);
+        await noRefresh.FetchAsync(Window, default);
         await Task.Delay(TimeSpan.FromSeconds(3.5));
 
         Assert.Equal(2, (await client.FetchAsync(Window, default)).Count);
         Assert.Contains(portal.Process.Lines, l => l.Contains("(refresh_token grant)"));
+        Assert.Equal(2, (await noRefresh.FetchAsync(Window, default)).Count);
     }
 
     [Fact]
