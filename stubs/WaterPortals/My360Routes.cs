@@ -29,6 +29,9 @@ public static class My360Routes
             http.Request.Headers.Authorization.ToString() is var header && header.StartsWith("Bearer ")
             && accessTokens.TryGetValue(header["Bearer ".Length..], out var expiresUtc) && expiresUtc > DateTime.UtcNow;
 
+        bool SignedIn(HttpContext http) =>
+            http.Request.Cookies.TryGetValue(LoginCookie, out var login) && logins.ContainsKey(login);
+
         var identity = app.MapGroup("/identity");
 
         identity.MapGet("/connect/authorize", (HttpContext http) =>
@@ -42,7 +45,7 @@ public static class My360Routes
             pending[id] = new AuthorizeRequest(q["redirect_uri"]!, q["state"].ToString(), q["code_challenge"]!, q["scope"].ToString());
             var returnUrl = "/identity/connect/authorize/callback?request=" + id;
             // As at an identity server, a live sign-in cookie skips the form unless the client asks to sign in again.
-            if (q["prompt"] != "login" && http.Request.Cookies.TryGetValue(LoginCookie, out var login) && logins.ContainsKey(login))
+            if (q["prompt"] != "login" && SignedIn(http))
                 return Results.Redirect(returnUrl);
             return Results.Redirect("/identity/Account/Login?ReturnUrl=" + Uri.EscapeDataString(returnUrl));
         });
@@ -68,7 +71,7 @@ public static class My360Routes
 
         identity.MapGet("/connect/authorize/callback", (HttpContext http) =>
         {
-            if (!http.Request.Cookies.TryGetValue(LoginCookie, out var login) || !logins.ContainsKey(login))
+            if (!SignedIn(http))
                 return Results.BadRequest("Not signed in.");
             if (!pending.TryRemove(http.Request.Query["request"].ToString(), out var request))
                 return Results.BadRequest("Unknown authorization request.");
