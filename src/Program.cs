@@ -1,4 +1,5 @@
 using MESF.Core.ServiceDefaults;
+using Microsoft.Extensions.Options;
 using WaterIngestionService;
 using WaterIngestionService.Csv;
 using WaterIngestionService.Data;
@@ -40,13 +41,13 @@ var defaultIntervalMinutes = builder.Configuration.GetValue<int?>($"{WaterIngest
 // result at one minute, so a configured 0 or -5 polls every minute.
 builder.Services.AddSingleton(sp => new WaterPortalSchedule(
     sp.GetRequiredService<EyeOnWaterClient>(),
-    TimeSpan.FromMinutes(Math.Max(1, sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<EyeOnWaterOptions>>().Value.PollIntervalMinutes ?? defaultIntervalMinutes))));
+    TimeSpan.FromMinutes(Math.Max(1, sp.GetRequiredService<IOptions<EyeOnWaterOptions>>().Value.PollIntervalMinutes ?? defaultIntervalMinutes))));
 
 // Each schedule must wrap a client with a distinct PortalCode, because Worker keys its due times
 // by that code.
 builder.Services.AddSingleton(sp => new WaterPortalSchedule(
     sp.GetRequiredService<My360Client>(),
-    TimeSpan.FromMinutes(Math.Max(1, sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<My360Options>>().Value.PollIntervalMinutes ?? defaultIntervalMinutes))));
+    TimeSpan.FromMinutes(Math.Max(1, sp.GetRequiredService<IOptions<My360Options>>().Value.PollIntervalMinutes ?? defaultIntervalMinutes))));
 
 builder.Services.AddHostedService<Worker>();
 

@@ -53,7 +53,7 @@ public sealed class EyeOnWaterClient : IWaterPortalClient, IDisposable
         // CookieContainer carries the session; redirects are followed.
         var handler = new HttpClientHandler
         {
-            CookieContainer = new System.Net.CookieContainer(),
+            CookieContainer = new CookieContainer(),
             UseCookies = true,
             AllowAutoRedirect = true,
         };

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Options;
 using WaterIngestionService.Data;
+using WaterIngestionService.Models;
 using WaterIngestionService.Options;
 using WaterIngestionService.Portals;
 
@@ -72,7 +73,7 @@ namespace WaterIngestionService.My360
         // IWaterPortalClient
         // ------------------------------------------------------------------
 
-        public async Task<IReadOnlyList<Models.WaterReadingRow>> FetchAsync(IngestionWindow window, CancellationToken ct)
+        public async Task<IReadOnlyList<WaterReadingRow>> FetchAsync(IngestionWindow window, CancellationToken ct)
         {
             var session = await EnsureSessionAsync(ct);
             var meters = await GetAccountMetersAsync(session, ct);
@@ -81,7 +82,7 @@ namespace WaterIngestionService.My360
             if (meters.Count == 0)
             {
                 _logger.LogWarning("my360 returned no meters for this login; nothing to pull.");
-                return Array.Empty<Models.WaterReadingRow>();
+                return Array.Empty<WaterReadingRow>();
             }
 
             var payload = await PostUsageAsync(session, meters, window, ct);

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.Json;
 using WaterIngestionService.Models;
 using WaterIngestionService.Portals;
 
@@ -32,10 +34,10 @@ public sealed class My360UsageParser
             return rows;
         }
 
-        using var doc = System.Text.Json.JsonDocument.Parse(json);
+        using var doc = JsonDocument.Parse(json);
         // A non-array root is raised as transient rather than parsed, so nothing from this payload
         // is returned.
-        if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Array)
+        if (doc.RootElement.ValueKind != JsonValueKind.Array)
             throw new WaterPortalTransientException("my360 usage payload was not an array of meters.");
 
         int notReported = 0, malformed = 0;
@@ -64,18 +66,18 @@ public sealed class My360UsageParser
                 }
                 // Invariant culture with NumberStyles.Any accepts thousands separators, so
                 // "1,234.5" parses as 1234.5 gallons.
-                if (!DateTime.TryParse(datetime, System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.None, out var hourEnd)
-                    || !decimal.TryParse(consumption, System.Globalization.NumberStyles.Any,
-                        System.Globalization.CultureInfo.InvariantCulture, out var gallons))
+                if (!DateTime.TryParse(datetime, CultureInfo.InvariantCulture,
+                        DateTimeStyles.None, out var hourEnd)
+                    || !decimal.TryParse(consumption, NumberStyles.Any,
+                        CultureInfo.InvariantCulture, out var gallons))
                 {
                     malformed++;
                     continue;
                 }
                 // A missing or unparseable register leaves RegisterRead null. It never drops the
                 // row.
-                decimal? register = decimal.TryParse(reading, System.Globalization.NumberStyles.Any,
-                    System.Globalization.CultureInfo.InvariantCulture, out var reg) ? reg : null;
+                decimal? register = decimal.TryParse(reading, NumberStyles.Any,
+                    CultureInfo.InvariantCulture, out var reg) ? reg : null;
 
                 rows.Add(new WaterReadingRow
                 {
@@ -98,8 +100,8 @@ public sealed class My360UsageParser
 
     /// <summary>Every hourly-consumption node under a meter, flattened across
     /// its monthlyconsumption[] → dailyconsumption[] levels.</summary>
-    private static IEnumerable<System.Text.Json.JsonElement> HourlyNodes(
-        System.Text.Json.JsonElement meter)
+    private static IEnumerable<JsonElement> HourlyNodes(
+        JsonElement meter)
     {
         foreach (var month in Children(meter, "monthlyconsumption"))
         foreach (var day in Children(month, "dailyconsumption"))
@@ -111,23 +113,23 @@ public sealed class My360UsageParser
     /// A missing or non-array property yields no children, so an incomplete meter produces no rows
     /// instead of failing.
     /// </summary>
-    private static IEnumerable<System.Text.Json.JsonElement> Children(
-        System.Text.Json.JsonElement parent, string property) =>
+    private static IEnumerable<JsonElement> Children(
+        JsonElement parent, string property) =>
         parent.TryGetProperty(property, out var arr)
-        && arr.ValueKind == System.Text.Json.JsonValueKind.Array
+        && arr.ValueKind == JsonValueKind.Array
             ? arr.EnumerateArray()
-            : Enumerable.Empty<System.Text.Json.JsonElement>();
+            : Enumerable.Empty<JsonElement>();
 
     /// <summary>
     /// Numbers come back as their raw JSON text, so 12.50 stays "12.50". Null, boolean, object or
     /// array values read as absent.
     /// </summary>
-    private static string? Str(System.Text.Json.JsonElement element, string property) =>
+    private static string? Str(JsonElement element, string property) =>
         element.TryGetProperty(property, out var v)
             ? v.ValueKind switch
             {
-                System.Text.Json.JsonValueKind.String => v.GetString(),
-                System.Text.Json.JsonValueKind.Number => v.ToString(),
+                JsonValueKind.String => v.GetString(),
+                JsonValueKind.Number => v.ToString(),
                 _ => null,
             }
             : null;
