@@ -133,7 +133,7 @@ namespace WaterIngestionService.My360
                         {
                             ["grant_type"] = "refresh_token",
                             ["client_id"] = _opt.ClientId,
-                            ["refresh_token"] = rt!
+                            ["refresh_token"] = rt
                         }, ct);
                         _session = held;
                         _logger.LogDebug("my360 session renewed with the refresh token.");
@@ -209,8 +209,8 @@ namespace WaterIngestionService.My360
             // 2. The login form, exactly as the browser posts it.
             var fields = new Dictionary<string, string>
             {
-                ["Input.Username"] = _opt.Username!,
-                ["Input.Password"] = _opt.Password!,
+                ["Input.Username"] = _opt.Username,
+                ["Input.Password"] = _opt.Password,
                 ["Input.ReturnUrl"] = HtmlValue(loginHtml, "Input.ReturnUrl") ?? "",
                 ["Input.IsPortalActive"] = HtmlValue(loginHtml, "Input.IsPortalActive") ?? "True",
                 ["Input.RememberLogin"] = "false",
@@ -335,7 +335,7 @@ namespace WaterIngestionService.My360
                 throw new WaterPortalAuthException("my360 id_token has no usable 'siteIds' claim.");
             }
 
-            return (sub, site!);
+            return (sub, site);
         }
 
         /// <summary>Follows redirects until a response that is not one, and returns that page.</summary>
@@ -389,7 +389,7 @@ namespace WaterIngestionService.My360
 
                     if (query.TryGetValue("code", out var code) && !string.IsNullOrWhiteSpace(code))
                     {
-                        return code!;
+                        return code;
                     }
 
                     throw new WaterPortalAuthException(
@@ -461,7 +461,7 @@ namespace WaterIngestionService.My360
                         if (!string.IsNullOrWhiteSpace(meterNumber) && !string.IsNullOrWhiteSpace(miuId))
                         {
                             // A missing account number is sent as an empty string.
-                            meters.Add(new PortalMeter(meterNumber!, miuId!, acct ?? ""));
+                            meters.Add(new PortalMeter(meterNumber, miuId, acct ?? ""));
                         }
                     }
                 }
